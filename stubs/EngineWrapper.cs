@@ -16,7 +16,7 @@ namespace SampleServiceNamespace
 
         private readonly string _dataPath;
         private readonly TableFile _dataFile, _cacheFile;
-        private InMemoryTable _data, _cache;
+        private readonly InMemoryTable _data, _cache;
         private double _threshold;
 
         // The flags and the string are options of the real engine that this stand-in does not use.
@@ -86,7 +86,8 @@ namespace SampleServiceNamespace
 
         public void Dispose()
         {
-            _data = _cache = new InMemoryTable();
+            _data.Records.Clear();
+            _cache.Records.Clear();
         }
 
         private static IEnumerable<object[]> Score(string tableName, InMemoryTable table, string[] values)
