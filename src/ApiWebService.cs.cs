@@ -240,6 +240,7 @@ namespace SampleWebService
                         if (!Enum.TryParse<CacheOptions>(settings[_cashedOptionsToken], out cachedResult))
                         {
                             Log.Info($"Unknown a 'CashedOptions' definition value in the settings of '{projName}'");
+                            errMsg += $"Unknown Cache value '{settings[_cashedOptionsToken]}'. ";
                             return errMsg;
                         }
                     }
@@ -310,6 +311,7 @@ namespace SampleWebService
                 }
             }
             startedEngines = new Dictionary<string, EngineWrapper>();
+            _settingsMain = new Dictionary<string, Dictionary<string, string>>();
             GC.Collect();
             this.Init();
         }

@@ -92,7 +92,6 @@ namespace SampleWebService.Tests
         [InlineData("ExceptStrongDuplicates", "John", false)]
         [InlineData("ExceptStrongDuplicates", "Jon", true)]
         [InlineData("None", "Anna", false)]
-        [InlineData("Sometimes", "Anna", false)]
         public void CacheOptionsDecideWhatIsCached(string option, string firstName, bool cached)
         {
             string project = option + firstName;
@@ -105,7 +104,8 @@ namespace SampleWebService.Tests
         [Theory]
         [InlineData("NoTable", "Cache = Allways", "Matching ok.ResultTable  missing. ")]
         [InlineData("BadTable", "ResultTable = missing/R; Cache = Allways", "udate: ")]
-        public void AResultTableThatIsMissingOrCannotBeWrittenIsReported(string project, string options, string answer)
+        [InlineData("BadCache", "ResultTable = R; Cache = Sometimes", "Matching ok.Unknown Cache value 'Sometimes'. ")]
+        public void AMissingResultTableOrBadSettingIsReported(string project, string options, string answer)
         {
             ApiWebService service = Start(project, options, "John,Smith,Boston");
             Assert.StartsWith(answer, service.MatchAndInsertSync(project, 6, _exact));
