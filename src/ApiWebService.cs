@@ -13,7 +13,7 @@ namespace SampleWebService
         private const char _settingSeparatorEquals = '=';
         private const string _projectNameToken = "ProjectName";
         private const string _resultTableToken = "ResultTable";
-        private const string _cashedOptionsToken = "Cache";
+        private const string _cacheOptionsToken = "Cache";
 
         private static readonly ILog Log = log4net.LogManager.GetLogger("ServiceLogger");
         private static Dictionary<string, EngineWrapper> startedEngines = new Dictionary<string, EngineWrapper>();
@@ -65,8 +65,8 @@ namespace SampleWebService
             bool res = false;
             settings = new Dictionary<string, string>();
             projName = "";
-            string[] retval = rawstring.Split(new char[] { _settingSeparator });
-            foreach (string s in retval)
+            string[] parts = rawstring.Split(new char[] { _settingSeparator });
+            foreach (string s in parts)
             {
                 string[] pair = s.Split(new char[] { _settingSeparatorEquals });
                 if (pair.Length != 2)
@@ -99,13 +99,13 @@ namespace SampleWebService
                     InMemoryTable res = _startedEngine.FindMatches(values, _records, true);
                     for (int i = 0; i < res.RecordCount; i++)
                     {
-                        object probo = res.GetData(2, i);
+                        object probValue = res.GetData(2, i);
                         double prob = -1;
-                        if (probo is double dlb)
-                            prob = dlb;
-                        if(probo is string __dlb)
+                        if (probValue is double probNumber)
+                            prob = probNumber;
+                        if(probValue is string probText)
                         {
-                            double.TryParse((string)probo, out prob);
+                            double.TryParse(probText, out prob);
                         }
                         if(prob>=0)
                         {
@@ -130,8 +130,8 @@ namespace SampleWebService
                         return;
                     }
                     string errMsg=String.Empty;
-                    bool resUPdate = _startedEngine.UpdateRecord(_settingsMain[projName][_resultTableToken], id, strongDups, otherDups, ref errMsg);
-                    if (!resUPdate)
+                    bool resUpdate = _startedEngine.UpdateRecord(_settingsMain[projName][_resultTableToken], id, strongDups, otherDups, ref errMsg);
+                    if (!resUpdate)
                     {
                         Log.Info($"Error happehed while update record in result table: {errMsg}");
                         return;
@@ -141,9 +141,9 @@ namespace SampleWebService
                     CacheOptions cachedResult = CacheOptions.None;
 
                     
-                    if (settings.ContainsKey(_cashedOptionsToken))
+                    if (settings.ContainsKey(_cacheOptionsToken))
                     {
-                        if (!Enum.TryParse<CacheOptions>(settings[_cashedOptionsToken], out cachedResult))
+                        if (!Enum.TryParse<CacheOptions>(settings[_cacheOptionsToken], out cachedResult))
                         {
                             Log.Info($"Unknown a 'CashedOptions' definition value in the settings of '{projName}'");
                             return;
@@ -193,13 +193,13 @@ namespace SampleWebService
                     errMsg = "Matching ok.";
                     for (int i = 0; i < res.RecordCount; i++)
                     {
-                        object probo = res.GetData(2, i);
+                        object probValue = res.GetData(2, i);
                         double prob = -1;
-                        if (probo is double dlb)
-                            prob = dlb;
-                        if (probo is string __dlb)
+                        if (probValue is double probNumber)
+                            prob = probNumber;
+                        if (probValue is string probText)
                         {
-                            double.TryParse((string)probo, out prob);
+                            double.TryParse(probText, out prob);
                         }
                         if (prob >= 0)
                         {
@@ -224,8 +224,8 @@ namespace SampleWebService
                         return errMsg;
                     }
                     string errMsgToUpdate = String.Empty;
-                    bool resUPdate = _startedEngine.UpdateRecord(_settingsMain[projName][_resultTableToken], id, strongDups, otherDups, ref errMsgToUpdate);
-                    if (!resUPdate)
+                    bool resUpdate = _startedEngine.UpdateRecord(_settingsMain[projName][_resultTableToken], id, strongDups, otherDups, ref errMsgToUpdate);
+                    if (!resUpdate)
                     {
                         errMsg = $"udate: {errMsgToUpdate}";
                         return errMsg;
@@ -235,12 +235,12 @@ namespace SampleWebService
                     CacheOptions cachedResult = CacheOptions.None;
 
 
-                    if (settings.ContainsKey(_cashedOptionsToken))
+                    if (settings.ContainsKey(_cacheOptionsToken))
                     {
-                        if (!Enum.TryParse<CacheOptions>(settings[_cashedOptionsToken], out cachedResult))
+                        if (!Enum.TryParse<CacheOptions>(settings[_cacheOptionsToken], out cachedResult))
                         {
                             Log.Info($"Unknown a 'CashedOptions' definition value in the settings of '{projName}'");
-                            errMsg += $"Unknown Cache value '{settings[_cashedOptionsToken]}'. ";
+                            errMsg += $"Unknown Cache value '{settings[_cacheOptionsToken]}'. ";
                             return errMsg;
                         }
                     }
