@@ -27,8 +27,7 @@ namespace SampleWebService
         }
         static ApiWebService()
         {
-            ApiWebService obj = new ApiWebService();
-            obj.Init();
+            new ApiWebService().Init();
         }
 
         public void Init()
@@ -220,7 +219,7 @@ namespace SampleWebService
 
                     if (!settings.ContainsKey(_resultTableToken))
                     {
-                        errMsg += $"ResultTable  missing. ";
+                        errMsg += "ResultTable  missing. ";
                         return errMsg;
                     }
                     string errMsgToUpdate = String.Empty;
@@ -303,7 +302,6 @@ namespace SampleWebService
         {
             foreach (KeyValuePair<string, EngineWrapper> pair in startedEngines)
             {
-                string s = pair.Key;
                 EngineWrapper engineWrapper = pair.Value;
                 lock (engineWrapper.Lock)
                 {
@@ -320,7 +318,6 @@ namespace SampleWebService
             List<string> _res = new List<string>();
             foreach (KeyValuePair<string, EngineWrapper> pair in startedEngines)
             {
-                string s = pair.Key;
                 EngineWrapper engineWrapper = pair.Value;
                 lock (engineWrapper.Lock)
                 {
@@ -340,8 +337,7 @@ namespace SampleWebService
             List<string> _res = new List<string>();
             foreach (KeyValuePair<string, EngineWrapper> pair in startedEngines)
             {
-                string s = pair.Key;
-                _res.Add(s);
+                _res.Add(pair.Key);
             }
             return _res.ToArray();
         }
@@ -350,13 +346,11 @@ namespace SampleWebService
             List<string> _res = new List<string>();
             foreach (KeyValuePair<string, EngineWrapper> pair in startedEngines)
             {
-                string s = pair.Key;
                 EngineWrapper engineWrapper = pair.Value;
                 lock (engineWrapper.Lock)
                 {
-                    foreach (string prom in engineWrapper.Pathes)
+                    foreach (string path in engineWrapper.Pathes)
                     {
-                        string path = prom;
                         int length = 300;
                         if (length > path.Length)
                             _res.Add(path);
